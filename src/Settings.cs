@@ -394,9 +394,12 @@ namespace ValheimStatsLogger
 			}
 		}
 
-		public void UpdateTotal(LogActions action, float value, bool useTimeBuffer = false)
+		/// <summary>
+		/// doSave buffers the amount until the time buffer is flushed, after 5 s or on save.
+		/// </summary>
+		public void UpdateTotal(LogActions action, float value, bool doSave = false)
 		{
-			InternalUpdate(LogTypes.Total, "", action, value, useTimeBuffer);
+			InternalUpdate(LogTypes.Total, "", action, value, doSave);
 		}
 
 		/// <summary>
@@ -404,7 +407,7 @@ namespace ValheimStatsLogger
 		/// and weapon, per target and weapon, per target alone, and per weapon alone. Example keys:
 		/// "target:X,level:2,weapon:Y" and "weapon:Y".
 		/// </summary>
-		public void UpdateCombinedSingle(LogActions action, Character target, ItemDrop.ItemData weapon, float value, bool useTimeBuffer = false)
+		public void UpdateCombinedSingle(LogActions action, Character target, ItemDrop.ItemData weapon, float value = 1, bool useTimeBuffer = false)
 		{
 			var targetName = (target != null) ? target.m_name : StringDetailsMisc.Unknown.ToString();
 			var weaponName = (weapon != null) ? weapon.m_shared.m_name : StringDetailsMisc.Unknown.ToString();
@@ -435,7 +438,7 @@ namespace ValheimStatsLogger
 		/// Maps a non-character target to a display name by its exact runtime type. Subclasses of
 		/// these types fall through to Unknown.
 		/// </summary>
-		public void UpdateCombinedSingle(LogActions action, object target, ItemDrop.ItemData weapon, float value, bool useTimeBuffer = false)
+		public void UpdateCombinedSingle(LogActions action, object target, ItemDrop.ItemData weapon, float value = 1, bool useTimeBuffer = false)
 		{
 			string name;
 
@@ -508,10 +511,13 @@ namespace ValheimStatsLogger
 			InternalUpdateSingle(action, name, value, useTimeBuffer);
 		}
 
-		public void UpdateSingle(LogActions action, string target, float value, bool useTimeBuffer = false, bool set = false)
+		/// <summary>
+		/// doSave buffers the amount until the time buffer is flushed, after 5 s or on save.
+		/// </summary>
+		public void UpdateSingle(LogActions action, string key, float value, bool doSave = false, bool set = false)
 		{
-			var name = "target:" + target;
-			InternalUpdateSingle(action, name, value, useTimeBuffer, set);
+			var name = "target:" + key;
+			InternalUpdateSingle(action, name, value, doSave, set);
 		}
 
 		private void InternalUpdateSingle(LogActions action, string target, float value, bool useTimeBuffer = false, bool set = false)
