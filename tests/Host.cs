@@ -20,6 +20,7 @@ namespace StatsLoggerTests
         public static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "statslogger-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly string DataDir = Path.Combine(ConfigHome, "selvevo", "ValheimStatsLogger");
         public static string LoadOutput;
+        public static string SettingsAtStart;
         private static int s_players;
 
         [ModuleInitializer]
@@ -33,11 +34,16 @@ namespace StatsLoggerTests
         {
             if (LoadOutput == null)
             {
+                // Settings as a user left them: two values off their defaults, one unreadable, one
+                // unknown line, and the hidden log level.
+                Directory.CreateDirectory(DataDir);
+                File.WriteAllLines(Path.Combine(DataDir, "settings.cfg"), new[] { "announcechat=true", "announceconsole=maybe", "announceinterval=7", "hidedeathstats=true", "loglevel=Default", "not a setting" });
                 LoadOutput = Capture(() =>
                 {
                     PluginLoader.Load(typeof(StatsLogger).Assembly);
                     Game.StartWorld(1);
                 });
+                SettingsAtStart = Run("statslogger");
             }
         }
 
