@@ -65,11 +65,11 @@ namespace ValheimStatsLogger
                 if (attacker != null) // Attacker exist
                 {
                     ItemDrop.ItemData weapon = null;
-                    // The weapon is read only when the Humanoid patch made the call; the cast
-                    // assumes the attacker is a Humanoid in that case.
+                    // The weapon is read only when the Humanoid patch made the call, and only from
+                    // an attacker that is a Humanoid; any other attacker's weapon stays unknown.
                     if (typeof(TypeOfObject) == typeof(Humanoid))
                     {
-                        weapon = ((Humanoid)(object)attacker).GetCurrentWeapon();
+                        weapon = (attacker as Humanoid)?.GetCurrentWeapon();
                     }
 
                     LastAttackedPlayer = new Target
@@ -133,6 +133,9 @@ namespace ValheimStatsLogger
                         DeathType = DeathTypes.EdgeOfTheWorld,
                         Hit = hit,
                     };
+
+                    StatsLogger.Stats.UpdateSingle(Settings.LogActions.DamageTaken, Settings.StringDetailsMisc.EdgeOfTheWorld.ToString(), hit.GetTotalDamage());
+                    StatsLogger.Stats.UpdateTotal(Settings.LogActions.DamageTaken, hit.GetTotalDamage());
                 }
                 // Unknown?
                 else

@@ -68,6 +68,18 @@ public class Character : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Health set outright, as the game does outside of a hit; none left is death.
+    /// </summary>
+    public void SetHealth(float health)
+    {
+        m_health = health;
+        if (m_health <= 0f)
+        {
+            OnDeath();
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void OnDamaged(HitData hit)
     {
