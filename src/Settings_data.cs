@@ -102,13 +102,13 @@ namespace ValheimStatsLogger
 			{
 				string ret = "";
 
-				// Duration-like actions are shown as hh:mm:ss from a value in seconds. Example:
-				// 3725 gives "01:02:05".
+				// Duration-like actions are shown as hh:mm:ss from a value in seconds, in whole
+				// hours, minutes and seconds (cut, not rounded). Example: 3725.9 gives "01:02:05".
 				if (this._action.HasFlag(LogActions.Time) || this._action.HasFlag(LogActions.Biome) || this._action.HasFlag(LogActions.StatusEffect))
 				{
-					float seconds = Amount % 60;
-					float minutes = (Amount / 60) % 60;
-					float hours = Amount / 3600;
+					int seconds = (int)(Amount % 60);
+					int minutes = (int)(Amount / 60) % 60;
+					int hours = (int)(Amount / 3600);
 
 					ret = string.Format("{0:00}:{1:00}:{2:00}", hours, minutes, seconds);
 				}
