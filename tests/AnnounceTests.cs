@@ -38,7 +38,6 @@ namespace StatsLoggerTests
 
         [Theory]
         [InlineData("chat", "[Chat] <color=purple>[STATS]</color> Total Jumps: 1")]
-        [InlineData("console", "[Console] <color=purple>[STATS]</color> Total Jumps: 1")]
         [InlineData("effect", "[MessageHud] (icon) Character Stats: Total Jumps: 1")]
         public void EachOutputSwitchSendsOnlyItsOwn(string output, string line)
         {

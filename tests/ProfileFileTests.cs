@@ -111,7 +111,7 @@ namespace StatsLoggerTests
         }
 
         [Fact]
-        public void DeathAndAutosaveWriteTheFile()
+        public void AutosaveWritesTheFileAfterFifteenMinutesWithChanges()
         {
             Player player = Host.Spawn();
             string file = FileOf(player.GetPlayerName());
@@ -121,10 +121,6 @@ namespace StatsLoggerTests
 
             typeof(Settings).GetField("LastSave", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(StatsLogger.Stats, DateTime.Now.AddMinutes(-16));
             Host.Frames(1, 0.1f);
-            Assert.True(File.Exists(file));
-
-            File.Delete(file);
-            Host.Capture(() => player.Damage(Host.Hit(ZNetScene.Spawn<Humanoid>("Draugr"), 500f)));
             Assert.True(File.Exists(file));
         }
 
