@@ -10,10 +10,6 @@ namespace StatsLoggerTests
     /// </summary>
     public class ActionTests
     {
-        private static ItemDrop.ItemData Item(string name, int stack = 1) => new ItemDrop.ItemData { m_shared = { m_name = name }, m_stack = stack };
-
-        private static void Save() => Host.Capture(() => Game.instance.SavePlayerProfile(false));
-
         /// <summary>
         /// Something to interact with that shows no hover name.
         /// </summary>
@@ -35,12 +31,12 @@ namespace StatsLoggerTests
             Vagon cart = new GameObject("Cart").AddComponent<Vagon>();
             ship.OnTriggerEnter(body);
             cart.AttachTo(player);
-            Save();
+            Host.Save();
             float total = Host.Stat("total||time");
 
             Host.Frames(2, 1f);
             Assert.Equal(total, Host.Stat("total||time"));
-            Save();
+            Host.Save();
             Assert.Equal(total + 2f, Host.Stat("total||time"));
 
             ship.OnTriggerExit(body);
@@ -100,14 +96,14 @@ namespace StatsLoggerTests
             ItemDrop.ItemData bread = inventory.AddItem("$item_bread", 3, 1, 0, 0, player.GetPlayerName(), false);
             inventory.AddItem("$item_bread", 2, 1, 0, 0, "", false);
             inventory.AddItem("$item_bread", 2, 1, 0, 0, "Other", false);
-            ItemDrop.ItemData stone = Item("$item_stone", 20);
+            ItemDrop.ItemData stone = Host.Item("$item_stone", 20);
 
             Assert.True(player.ConsumeItem(inventory, bread));
-            Assert.False(player.ConsumeItem(inventory, Item("$item_bread")));
+            Assert.False(player.ConsumeItem(inventory, Host.Item("$item_bread")));
             Assert.True(inventory.AddItem(stone));
             Assert.True(player.DropItem(inventory, stone, 5));
             Assert.False(player.DropItem(inventory, stone, 50));
-            new Inventory().AddItem(Item("$item_wood", 10));
+            new Inventory().AddItem(Host.Item("$item_wood", 10));
             ZNetScene.Spawn<Player>("Player").DropItem(inventory, stone, 1);
 
             Assert.Equal(3f, Host.Stat("single|target:$item_bread|crafted"));
@@ -123,8 +119,8 @@ namespace StatsLoggerTests
         public void ProjectileBurstsCountPerAmmoAndWeapon()
         {
             Player player = Host.Spawn();
-            ItemDrop.ItemData bow = Item("Bow");
-            ItemDrop.ItemData arrows = Item("$item_arrow_wood", 10);
+            ItemDrop.ItemData bow = Host.Item("Bow");
+            ItemDrop.ItemData arrows = Host.Item("$item_arrow_wood", 10);
             player.GetInventory().AddItem(arrows);
 
             Host.Capture(() => new Attack(player, bow, arrows) { m_projectiles = 3 }.FireProjectileBurst());

@@ -97,7 +97,7 @@ namespace StatsLoggerTests
         {
             Player player = AnnouncingTo("console");
             Host.Run("statslogger hidedeaths true");
-            Host.Capture(() => Game.instance.SavePlayerProfile(false));
+            Host.Save();
 
             string output = Host.Capture(() =>
             {
@@ -119,7 +119,7 @@ namespace StatsLoggerTests
             string[] shown = new[] { 59.75f, 30.25f, 1710f }.Select(seconds =>
             {
                 Host.Frames(1, seconds);
-                Host.Capture(() => Game.instance.SavePlayerProfile(false));
+                Host.Save();
                 return StatsLogger.Stats.GetStatsList().Find(entry => entry.Name == "single|target:$se_rested_name|statuseffect").GetFormattedAmount();
             }).ToArray();
 
@@ -130,7 +130,7 @@ namespace StatsLoggerTests
         public void StatsListHasPrettyNamesAndAmounts()
         {
             Player player = Host.Spawn();
-            player.m_rightItem = new ItemDrop.ItemData { m_shared = { m_name = "Club" } };
+            player.m_rightItem = Host.Item("Club");
             Character wolf = ZNetScene.Spawn<Character>("Wolf");
             wolf.m_name = "Wolf";
             wolf.m_level = 2;

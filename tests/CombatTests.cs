@@ -11,8 +11,6 @@ namespace StatsLoggerTests
     /// </summary>
     public class CombatTests
     {
-        private static ItemDrop.ItemData Item(string name) => new ItemDrop.ItemData { m_shared = { m_name = name } };
-
         private static T Creature<T>(string name, float health = 100f) where T : Character
         {
             T creature = ZNetScene.Spawn<T>(name);
@@ -24,7 +22,7 @@ namespace StatsLoggerTests
         private static Humanoid Skeleton()
         {
             Humanoid skeleton = Creature<Humanoid>("Skeleton");
-            skeleton.m_rightItem = Item("Sword");
+            skeleton.m_rightItem = Host.Item("Sword");
             return skeleton;
         }
 
@@ -37,7 +35,7 @@ namespace StatsLoggerTests
         public void PlayerHitsAndKillsACreature()
         {
             Player player = Host.Spawn();
-            player.m_rightItem = Item("Club");
+            player.m_rightItem = Host.Item("Club");
             Character wolf = Creature<Character>("Wolf", 30f);
             wolf.m_level = 2;
 
@@ -145,7 +143,7 @@ namespace StatsLoggerTests
         public void HitOnCreatureAnotherClientOwnsIsConfirmedThenCredited()
         {
             Player player = Host.Spawn();
-            player.m_rightItem = Item("Bow");
+            player.m_rightItem = Host.Item("Bow");
             Character boar = Creature<Character>("Boar");
             ZDO zdo = boar.GetComponent<ZNetView>().GetZDO();
             zdo.SetOwner(2);

@@ -84,6 +84,13 @@ namespace StatsLoggerTests
             }
         }
 
+        /// <summary>
+        /// The game saves the profile, which flushes and saves the stats.
+        /// </summary>
+        public static void Save() => Capture(() => Game.instance.SavePlayerProfile(false));
+
+        public static ItemDrop.ItemData Item(string name, int stack = 1) => new ItemDrop.ItemData { m_shared = { m_name = name }, m_stack = stack };
+
         public static float Stat(string name) => StatsLogger.Stats.GetStatsList().Find(entry => entry.Name == name)?.Amount ?? 0f;
 
         public static HitData Hit(Character attacker, float damage, Vector3 point = default)

@@ -14,7 +14,7 @@ namespace StatsLoggerTests
         private static Player Armed(string weapon)
         {
             Player player = Host.Spawn();
-            player.m_rightItem = new ItemDrop.ItemData { m_shared = { m_name = weapon } };
+            player.m_rightItem = Host.Item(weapon);
             return player;
         }
 

@@ -14,8 +14,6 @@ namespace StatsLoggerTests
     {
         private static string FileOf(string name) => Path.Combine(Host.DataDir, name + ".dat");
 
-        private static void Save() => Host.Capture(() => Game.instance.SavePlayerProfile(false));
-
         private static string WriteFile(string name, int version, Action<BinaryWriter> body)
         {
             using (BinaryWriter writer = new BinaryWriter(File.Create(FileOf(name))))
@@ -32,7 +30,7 @@ namespace StatsLoggerTests
             Player player = Host.Spawn();
             player.OnJump();
             player.OnJump();
-            Save();
+            Host.Save();
 
             Host.Spawn(player.GetPlayerName());
 
@@ -103,7 +101,7 @@ namespace StatsLoggerTests
             for (int i = 0; i < 4; i++)
             {
                 player.OnJump();
-                Save();
+                Host.Save();
             }
 
             Assert.All(new[] { 1, 2, 3 }, n => Assert.True(File.Exists(file + ".bkp" + n)));
