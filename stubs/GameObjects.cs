@@ -67,7 +67,7 @@ public class TreeBase : MonoBehaviour
 }
 
 /// <summary>
-/// A hit that leaves the log whole shows the hit effect; the one that breaks it destroys it.
+/// Every hit that damages the log shows the hit effect; the one that breaks it then destroys it.
 /// </summary>
 public class TreeLog : MonoBehaviour
 {
@@ -97,11 +97,8 @@ public class TreeLog : MonoBehaviour
             return;
         }
         m_health -= hit.GetTotalDamage();
-        if (m_health > 0f)
-        {
-            m_hitEffect.Create(hit.m_point, Quaternion.identity, transform, 1f);
-        }
-        else
+        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform, 1f);
+        if (m_health <= 0f)
         {
             Destroy(hit);
         }
@@ -134,7 +131,7 @@ public class Destructible : MonoBehaviour
     }
 
     /// <summary>
-    /// As TreeLog: the hit effect while it holds, Destroy on the hit that breaks it.
+    /// As TreeLog: the hit effect on every damaging hit, then Destroy on the hit that breaks it.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)
@@ -144,11 +141,8 @@ public class Destructible : MonoBehaviour
             return;
         }
         m_health -= hit.GetTotalDamage();
-        if (m_health > 0f)
-        {
-            m_hitEffect.Create(hit.m_point, Quaternion.identity, transform, 1f);
-        }
-        else
+        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform, 1f);
+        if (m_health <= 0f)
         {
             Destroy(hit);
         }

@@ -55,8 +55,8 @@ namespace StatsLoggerTests
             Host.Capture(() => log.Damage(Host.Hit(player, 25f)));
             log.Damage(Host.Hit(player, 25f));
 
-            Assert.Equal(1f, Host.Stat("single|target:Beech_log,weapon:Axe|objectattacks"));
-            Assert.Equal(25f, Host.Stat("total||objectdamagedone"));
+            Assert.Equal(2f, Host.Stat("single|target:Beech_log,weapon:Axe|objectattacks"));
+            Assert.Equal(50f, Host.Stat("total||objectdamagedone"));
             Assert.Equal(1f, Host.Stat("single|target:Beech_log|objectsdestroyed"));
             Assert.False(log);
         }
@@ -107,8 +107,8 @@ namespace StatsLoggerTests
             Host.Capture(() => pot.Damage(Host.Hit(player, 10f)));
             pot.Damage(Host.Hit(player, 10f));
 
-            Assert.Equal(1f, Host.Stat("single|target:Pot,weapon:Club|objectattacks"));
-            Assert.Equal(10f, Host.Stat("single|target:Pot|objectdamagedone"));
+            Assert.Equal(2f, Host.Stat("single|target:Pot,weapon:Club|objectattacks"));
+            Assert.Equal(20f, Host.Stat("single|target:Pot|objectdamagedone"));
             Assert.Equal(1f, Host.Stat("single|target:Pot,weapon:Club|objectsdestroyed"));
         }
 
