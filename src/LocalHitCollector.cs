@@ -145,7 +145,7 @@ namespace ValheimStatsLogger
                 return;
 
             // Same Target can be hit multiple times. Buffer it until we find destroyed ZDO and count the kill for the attacker.
-            LocalHit lh = Hits.Find(item => item.UID.ID == uid.ID);
+            LocalHit lh = Hits.Find(item => item.UID == uid && item.HitRegistered);
 
             // Unconfirmed hits earn no kill, so a blow that did no damage cannot count as the
             // destroying one.

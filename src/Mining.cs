@@ -17,8 +17,8 @@ namespace ValheimStatsLogger
         [HarmonyPatch(typeof(MineRock), nameof(MineRock.RPC_Hit))]
         private static void TestMine(ref MineRock __instance, HitData hit)
         {
-            // Logging only; assumes the hit has an attacker.
-            DebugLogger.Log($"MineRock {__instance.m_name} {hit.GetAttacker().m_name} {hit.GetTotalDamage()}");
+            // Logging only; a hit without an attacker logs an empty name.
+            DebugLogger.Log($"MineRock {__instance.m_name} {hit.GetAttacker()?.m_name} {hit.GetTotalDamage()}");
         }
 
         [HarmonyPrefix]
@@ -88,11 +88,12 @@ namespace ValheimStatsLogger
                     // ret.
                     if (codes[i].opcode == OpCodes.Ret && codes[i - 1].opcode == OpCodes.Ldc_I4_1)
                     {
-                        // Inserted at i - 2, before the instruction preceding ldc.i4.1, in reverse
-                        // to keep the order; i += 3 moves back onto the ret.
-                        codes.Insert(i - 2, new CodeInstruction(OpCodes.Call, miDestroyTrigger));
-                        codes.Insert(i - 2, new CodeInstruction(OpCodes.Ldarg_2));
-                        codes.Insert(i - 2, new CodeInstruction(OpCodes.Ldarg_0));
+                        // Inserted at i - 1, right before ldc.i4.1, in reverse to keep the order;
+                        // branches to ldc.i4.1 are moved onto the first new call. i += 3 moves
+                        // back onto the ret.
+                        codes.Insert(i - 1, new CodeInstruction(OpCodes.Call, miDestroyTrigger));
+                        codes.Insert(i - 1, new CodeInstruction(OpCodes.Ldarg_2));
+                        codes.Insert(i - 1, new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(codes[i + 1]));
                         i += 3;
                         DebugLogger.Log($"{typeof(MineRock5_DamageArea_DamageAndDestroy)} [MineRock5 DamageArea {miDestroyTrigger.Name}] applied.");
                         applied++;

@@ -78,7 +78,7 @@ namespace ValheimStatsLogger
 			if (DateTime.TryParse(rawdate, out outDate))
 				return outDate;
 
-			string[] formats = { "dd.MM.yyyy hh:mm:ss", "dd/MM/yyyy hh:mm:ss", "yyyy-MM-dd hh:mm:ss", "MM/dd/yyyy hh:mm:ss tt" };
+			string[] formats = { "dd.MM.yyyy HH:mm:ss", "dd/MM/yyyy HH:mm:ss", "yyyy-MM-dd HH:mm:ss", "MM/dd/yyyy hh:mm:ss tt" };
 
 			if (DateTime.TryParseExact(rawdate, formats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | (assumeLocal ? DateTimeStyles.AssumeLocal : DateTimeStyles.AssumeUniversal), out outDate))
 				return outDate;
@@ -236,8 +236,8 @@ namespace ValheimStatsLogger
 			try
 			{
 				// FileMode.Create truncates the file. The field order here must match what
-				// LoadFile reads for the current version.
-				FileStream fileStream = new FileStream(statsFile, FileMode.Create);
+				// LoadFile reads for the current version. The stream is closed on failure too.
+				using FileStream fileStream = new FileStream(statsFile, FileMode.Create);
 				BinaryWriter writer = new BinaryWriter(fileStream);
 
 				writer.Write(StatsInformation.Version);

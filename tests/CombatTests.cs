@@ -149,6 +149,7 @@ namespace StatsLoggerTests
             zdo.SetOwner(2);
             Vector3 point = new Vector3(7f, 1f, 2f);
 
+            boar.Damage(Host.Hit(player, 15f, new Vector3(1f, 1f, 1f)));
             boar.Damage(Host.Hit(player, 15f, point));
             Assert.Equal(100f, boar.m_health);
             Assert.Equal(0f, Host.Stat("total||attacks"));

@@ -1,4 +1,8 @@
 using System;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using HarmonyLib;
 using UnityEngine;
 using ValheimStatsLogger;
 using Xunit;
@@ -130,7 +134,19 @@ namespace StatsLoggerTests
             MineRock small = new GameObject("small").AddComponent<MineRock>();
             small.m_name = "$piece_rock";
             Assert.Contains("MineRock $piece_rock  10", Host.Capture(() => small.RPC_Hit(0, Host.Hit(player, 10f))));
+            small.RPC_Hit(0, Host.Hit(null, 10f));
             Assert.Equal(2f, Host.Stat("total||rockattacks"));
+        }
+
+        [Fact]
+        public void RockDestroyTriggerGoesRightBeforeTheReturnedTrueAndTakesItsBranches()
+        {
+            var returnTrue = new CodeInstruction(OpCodes.Ldc_I4_1) { labels = { default(Label) } };
+            var codes = Mining.MineRock5_DamageArea_DamageAndDestroy.Transpiler(new[] { new CodeInstruction(OpCodes.Nop), returnTrue, new CodeInstruction(OpCodes.Ret) }).ToList();
+
+            Assert.Equal(new[] { OpCodes.Nop, OpCodes.Ldarg_0, OpCodes.Ldarg_2, OpCodes.Call, OpCodes.Ldc_I4_1, OpCodes.Ret }, codes.Select(code => code.opcode));
+            Assert.Equal(nameof(Mining.MineRock5_DamageArea_DamageAndDestroy.DestroyTrigger), ((MethodInfo)codes[3].operand).Name);
+            Assert.Single(codes[1].labels);
         }
 
         [Fact]
