@@ -165,7 +165,7 @@ namespace ValheimStatsLogger
                 {
                     if (StatsLogger.IsLocalPlayer(attacker))
                     {
-                        ItemDrop.ItemData weapon = ((Humanoid)Player.m_localPlayer).GetCurrentWeapon();
+                        ItemDrop.ItemData weapon = Player.m_localPlayer.GetCurrentWeapon();
 
                         // Refresh storage
                         if (!RecentlyAttackedByPlayer.ContainsKey(__instance.GetInstanceID()))

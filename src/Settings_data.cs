@@ -114,7 +114,7 @@ namespace ValheimStatsLogger
 				}
 				else
 				{
-					ret = Math.Round((double)Amount, 1).ToString();
+					ret = Math.Round(Amount, 1).ToString();
 				}
 
 				return ret;

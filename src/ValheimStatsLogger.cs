@@ -38,7 +38,7 @@ namespace ValheimStatsLogger
                     {
                         Hit = hit,
                         Target = __instance,
-                        Weapon = ((Humanoid)(Player)attacker).GetCurrentWeapon(),
+                        Weapon = ((Player)attacker).GetCurrentWeapon(),
                         Type = __instance.GetType(),
                         UID = zdo.m_uid
                     });
@@ -59,7 +59,7 @@ namespace ValheimStatsLogger
                     {
                         Hit = hit,
                         Target = __instance,
-                        Weapon = ((Humanoid)(Player)attacker).GetCurrentWeapon(),
+                        Weapon = ((Player)attacker).GetCurrentWeapon(),
                         Type = __instance.GetType(),
                         UID = ___m_nview.GetZDO().m_uid
                     });
@@ -131,9 +131,9 @@ namespace ValheimStatsLogger
                 float totalDamage = hit.GetTotalDamage();
                 if (hit.HaveAttacker() && StatsLogger.IsLocalPlayer(hit.GetAttacker()))
                 {
-                    // The double cast throws if the local attacker is not a Player. IsLocalPlayer
+                    // The cast throws if the local attacker is not a Player. IsLocalPlayer
                     // is assumed to rule that out.
-                    var weapon = ((Humanoid)(Player)hit.GetAttacker()).GetCurrentWeapon();
+                    var weapon = ((Player)hit.GetAttacker()).GetCurrentWeapon();
 
                     // Every hit adds 1 to attack counts and its full damage to damage totals. For
                     // example, three hits of 25 give 3 attacks and 75 damage.
@@ -149,7 +149,7 @@ namespace ValheimStatsLogger
             {
                 if (hit.HaveAttacker() && StatsLogger.IsLocalPlayer(hit.GetAttacker()))
                 {
-                    var weapon = ((Humanoid)(Player)hit.GetAttacker()).GetCurrentWeapon();
+                    var weapon = ((Player)hit.GetAttacker()).GetCurrentWeapon();
                     StatsLogger.Stats.UpdateCombinedSingle(Settings.LogActions.TreesCut, target, weapon, 1);
                     StatsLogger.Stats.UpdateTotal(Settings.LogActions.TreesCut, 1);
                 }
@@ -218,7 +218,7 @@ namespace ValheimStatsLogger
                 float totalDamage = hit.GetTotalDamage();
                 if (hit.HaveAttacker() && StatsLogger.IsLocalPlayer(hit.GetAttacker()))
                 {
-                    var weapon = ((Humanoid)(Player)hit.GetAttacker()).GetCurrentWeapon();
+                    var weapon = ((Player)hit.GetAttacker()).GetCurrentWeapon();
 
                     // Logs count under the generic Object actions, not the Tree ones.
                     StatsLogger.Stats.UpdateCombinedSingle(Settings.LogActions.ObjectAttacks, target, weapon, 1);
@@ -233,7 +233,7 @@ namespace ValheimStatsLogger
             {
                 if (hit.HaveAttacker() && StatsLogger.IsLocalPlayer(hit.GetAttacker()))
                 {
-                    var weapon = ((Humanoid)(Player)hit.GetAttacker()).GetCurrentWeapon();
+                    var weapon = ((Player)hit.GetAttacker()).GetCurrentWeapon();
                     // Runs after TreeLog.Destroy, within the same RPC that applied the fatal
                     // damage.
                     StatsLogger.Stats.UpdateCombinedSingle(Settings.LogActions.ObjectsDestroyed, target, weapon, 1);
@@ -301,7 +301,7 @@ namespace ValheimStatsLogger
                     Character attacker = hit.GetAttacker();
                     if (StatsLogger.IsLocalPlayer(attacker))
                     {
-                        var weapon = ((Humanoid)(Player)attacker).GetCurrentWeapon();
+                        var weapon = ((Player)attacker).GetCurrentWeapon();
 
                         // Remove then Add keeps only the latest hit, so a destruction goes to the
                         // weapon that hit last.
@@ -380,7 +380,7 @@ namespace ValheimStatsLogger
                     {
                         Hit = hit,
                         Target = __instance,
-                        Weapon = ((Humanoid)(Player)attacker).GetCurrentWeapon(),
+                        Weapon = ((Player)attacker).GetCurrentWeapon(),
                         Type = __instance.GetType(),
                         UID = ___m_nview.GetZDO().m_uid
                     });
