@@ -12,14 +12,14 @@ namespace ValheimStatsLogger
             {
                 // Registers the statslogger console command once the game terminal has built its
                 // own commands; every branch writes its output back through args.Context.
-                new Terminal.ConsoleCommand("statslogger", "<color=red>[MOD]</color> Stats Logging for your Characters!", (args) =>
+                new Terminal.ConsoleCommand("statslogger", "<color=red>[MOD]</color> " + StatsLogger.Description, (args) =>
                 {
                     // Args[0] is the command name itself, so a length of 1 means no subcommand was
                     // given: print the usage text and the current settings.
                     if (args.Args.Length == 1)
                     {
-                        args.Context.AddString("<color=purple>Stats Logger (by selvevo)</color> [1.2.2]");
-                        args.Context.AddString("Stats Logging for your Characters!");
+                        args.Context.AddString($"<color=purple>{StatsLogger.DisplayName}</color> [{StatsLogger.Version}]");
+                        args.Context.AddString(StatsLogger.Description);
                         args.Context.AddString("");
                         args.Context.AddString("statslogger chat <color=#66ff66>[value:bool]</color> <color=#666666>(Announce Milestones in the Chatbox, this is LOCAL to the player only.)</color>");
                         args.Context.AddString("statslogger console <color=#66ff66>[value:bool]</color> <color=#666666>(Announce Milestones in the Console.)</color>");

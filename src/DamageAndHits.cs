@@ -94,11 +94,11 @@ namespace ValheimStatsLogger
                 } // No attacker
 
                 // Some other dmg?
-                FieldInfo lastGroundPointInfo = typeof(Character).GetField("m_lastGroundPoint", BindingFlags.Static | BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+                FieldInfo lastGroundPointInfo = typeof(Character).GetField("m_lastGroundPoint", StatsLogger.Flags);
                 Vector3 lastGroundPoint = (Vector3)lastGroundPointInfo.GetValue(__instance);
 
 
-                FieldInfo lastGroundNormalInfo = typeof(Character).GetField("m_lastGroundNormal", BindingFlags.Static | BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+                FieldInfo lastGroundNormalInfo = typeof(Character).GetField("m_lastGroundNormal", StatsLogger.Flags);
                 Vector3 lastGroundNormal = (Vector3)lastGroundNormalInfo.GetValue(__instance);
 
                 // Fall damage!

@@ -93,7 +93,7 @@ namespace ValheimStatsLogger
 		public void LoadFile(string character)
 		{
 			// The random suffix keeps a renamed file from colliding with one renamed earlier.
-			string rand = StatsLogger.RandomString(5, "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789");
+			string rand = StatsLogger.RandomString(5);
 			string statsFile = Path.Combine(AppDataPath, character + "." + FileExt);
 			string statsFileErrored = Path.Combine(AppDataPath, character + "." + FileExt + ".fkt-" + rand);
 			StatsInformation = new CharacterStats(character);
