@@ -73,11 +73,10 @@ namespace ValheimStatsLogger
                 }
 
                 // Hit confirmed
-                int foundLocalHitIndex = Hits.IndexOf(lh);
                 // Kept in the list after confirmation because Destroyed needs it to credit the
                 // kill.
-                Hits[foundLocalHitIndex].HitRegistered = true; // Dont wanna remove it as we need it for DestroyZDO
-                Hits[foundLocalHitIndex].Time = DateTime.Now;
+                lh.HitRegistered = true; // Dont wanna remove it as we need it for DestroyZDO
+                lh.Time = DateTime.Now;
 
                 Type t = lh.Type;
 

@@ -225,8 +225,7 @@ namespace ValheimStatsLogger
 
 			if (File.Exists(statsFile))
 			{
-				if (File.Exists(statsFile))
-					File.Copy(statsFile, statsFileBackup, overwrite: true);
+				File.Copy(statsFile, statsFileBackup, overwrite: true);
 
 				BackupsPointer++;
 				if (BackupsPointer > BackupsMax)

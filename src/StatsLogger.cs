@@ -222,8 +222,8 @@ namespace ValheimStatsLogger
                 Stats.UpdateSingle(action: Settings.LogActions.Time, key: Settings.StringDetailsTime.LastDamageTaken.ToString(), value: dT, doSave: true);
                 // The private m_seman field is read through reflection using Flags. If the field
                 // is not found, GetField returns null and the GetValue call throws.
-                SEMan semp = (SEMan)typeof(Player).GetField("m_seman", Flags).GetValue(Player.m_localPlayer);
-                List<StatusEffect> statusEffects = semp.GetStatusEffects();
+                SEMan seman = (SEMan)typeof(Player).GetField("m_seman", Flags).GetValue(Player.m_localPlayer);
+                List<StatusEffect> statusEffects = seman.GetStatusEffects();
                 // Each active effect gains the frame time under its m_name, so two effects with
                 // the same name share one entry.
                 foreach (StatusEffect statusEffect in statusEffects)
