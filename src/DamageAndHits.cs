@@ -32,8 +32,8 @@ namespace ValheimStatsLogger
         }
 
         /// <summary>
-        /// Cleanup timestamps, intervals and TTLs for the attack caches; only TTLSecondsAtkByPlayer
-        /// is used in this file, as the TTL for collected remote hits.
+        /// Cleanup timestamps, intervals and TTLs for the attack caches, which StatsLogger.Update
+        /// prunes; TTLSecondsAtkByPlayer is also the TTL for collected remote hits.
         /// </summary>
         public static DateTime LastCleanupAtkPlayer = DateTime.Now;
         public static readonly int IntervalSecondsAtkPlayer = 60; // every 1 min
@@ -45,7 +45,7 @@ namespace ValheimStatsLogger
 
         /// <summary>
         /// Keyed by Unity instance ID, so an entry is matched to the object while it exists; an
-        /// entry stays until that character's OnDeath removes it.
+        /// entry stays until that character's OnDeath removes it or StatsLogger.Update prunes it.
         /// </summary>
         public static Dictionary<int, Target> RecentlyAttackedByPlayer = new Dictionary<int, Target>();
 

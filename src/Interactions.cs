@@ -34,7 +34,7 @@ namespace ValheimStatsLogger
             // A little messy, but needs the go to getComponent the right one out of the Generic Method.
             private static MethodInfo miInteract = AccessTools.Method(typeof(Interactable), nameof(Interactable.Interact));
             /// <summary>
-            /// Target of the injected call; it takes the GameObject already on the stack.
+            /// Target of the injected call; it takes the GameObject that the inserted ldarg.1 loads.
             /// </summary>
             private static MethodInfo miInteractTrigger = AccessTools.Method(typeof(Interactions), nameof(Interactions.InteractTrigger));
             private static readonly int Inserts = 1;
@@ -49,9 +49,8 @@ namespace ValheimStatsLogger
                 // 4. brfalse.s - (after the IL_02e6)
                 int applied = 0;
                 // Inserts "ldarg.1; call InteractTrigger" three instructions before the Interact
-                // callvirt. That is between the ldloc.0 of the GameObject and the hold check, so
-                // the trigger consumes a duplicate of nothing but reuses that load; the shape in
-                // the listing above must match exactly.
+                // callvirt. The call takes the GameObject argument it loads and leaves the stack
+                // as it was, so the Interact call still gets its own arguments.
                 List<CodeInstruction> codes = new List<CodeInstruction>(instructions);
                 for (int i = 0; i < codes.Count; i++)
                 {

@@ -22,8 +22,8 @@ namespace ValheimStatsLogger
             public Type Type;
             public bool HitRegistered = false;
             /// <summary>
-            /// TTL and Time are set but the cleanup using them and IntervalSeconds is not shown
-            /// here.
+            /// StatsLogger.Update removes the hit once it is older than TTL seconds, counted from
+            /// Time.
             /// </summary>
             public float TTL = 5f;
             public DateTime Time = DateTime.Now;

@@ -13,7 +13,7 @@ namespace ValheimStatsLogger
     public static class Projectiles
     {
         /// <summary>
-        /// Filled by nothing shown in this file.
+        /// Nothing in the plug-in fills it.
         /// </summary>
         public static Dictionary<int, Target> FiredProjectiles = new Dictionary<int, Target>();
 
