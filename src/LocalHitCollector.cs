@@ -144,11 +144,11 @@ namespace ValheimStatsLogger
                 return;
 
             // Same Target can be hit multiple times. Buffer it until we find destroyed ZDO and count the kill for the attacker.
-            LocalHit lh = Hits.Find(item => item.UID == uid && item.HitRegistered);
-
             // Unconfirmed hits earn no kill, so a blow that did no damage cannot count as the
             // destroying one.
-            if (lh != null && lh.HitRegistered)
+            LocalHit lh = Hits.Find(item => item.UID == uid && item.HitRegistered);
+
+            if (lh != null)
             {
                 DebugLogger.Log($"[LocalHitCollector] ZDO DESTROYED: {lh.Type}");
                 Hits.Remove(lh);
